@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
-using Torrozo.Core.Util;
-using Torrozo.Core.Utilities;
 using SecsGemSerial.Core.Model;
 using DelegateSecsGemEvent = SecsGemSerial.Core.DelegateSecsGemEvent;
-using MECF.Framework.Common.Torrozo_Vnd.MECF.Framework.Common.EquipmentLibrary.TorrozoWafer;
 using SecsGemSerial.Core;
 
 namespace SecsGemSerial.Application
@@ -199,6 +196,7 @@ namespace SecsGemSerial.Application
             _dictE84OnEvents2.Add(42, OnE84TP34ErrorRecovered);
             _dictE84OnEvents2.Add(43, OnE84PodPresent);
             _dictE84OnEvents2.Add(44, OnE84PodRemoved);
+            _dictE84OnEvents2.Add(45, OnE84PodTypeAuto);
             _dictE84OnEvents2.Add(46, OnE84SetPodType1);
             _dictE84OnEvents2.Add(47, OnE84SetPodType2);
             _dictE84OnEvents2.Add(48, OnE84SetPodType3);

@@ -1,0 +1,13 @@
+// Stand-in for the equipment framework's operation center: named operations that modules subscribe to and the host invokes.
+using System.Collections.Concurrent;
+
+namespace Torrozo.Core.RT.OperationCenter;
+
+public static class OP
+{
+    private static readonly ConcurrentDictionary<string, Func<string, object[], bool>> _operations = new();
+
+    public static void Subscribe(string name, Func<string, object[], bool> handler) => _operations[name] = handler;
+
+    public static bool DoOperation(string name, params object[] args) => _operations.TryGetValue(name, out var handler) && handler(name, args);
+}

@@ -1,0 +1,17 @@
+// Stand-in for the equipment framework's system config: named items in a dictionary.
+using System.Collections.Concurrent;
+
+namespace Torrozo.Core.RT.SCCore;
+
+public static class SC
+{
+    private static readonly ConcurrentDictionary<string, object> _items = new();
+
+    public static void AddItem(string name, object value) => _items[name] = value;
+
+    public static bool ContainsItem(string name) => _items.ContainsKey(name);
+
+    public static void SetItemValue(string name, object value) => _items[name] = value;
+
+    public static object GetItemValue(string name) => _items.TryGetValue(name, out var value) ? value : null;
+}
