@@ -1,4 +1,4 @@
-// Stand-in for the SMIF load port at the far end of the serial line: answers the adapter as SECS-I equipment.
+// Stand-in for the SMIF load port: answers the adapter as SECS-I equipment.
 using SecsGemSerial.Core;
 using static SecsGemSerial.Core.SecsItem;
 
@@ -27,12 +27,12 @@ public class SmifDevice
         Thread.Sleep(Timeout.Infinite);
     }
 
-    // `event N`, `alarm N TEXT` or `clear N`, as typed on standard input.
+    // `event N`, `alarm N TEXT` or `clear N`.
     public void Command(string line)
     {
         var words = line.Split(new[] { ' ' }, 3);
         uint id = uint.Parse(words[1]);
-        if (words[0] == "event" && (id == 1 || id == 2))
+        if (words[0] == "event" && id is 1 or 2)
             _podPresent = id == 2;
         if (words[0] == "event")
             Events(id);
@@ -51,19 +51,18 @@ public class SmifDevice
     {
         Console.WriteLine("< " + message);
         var item = message.Item;
-        var ok = B(0);
         switch (message.Stream * 100 + message.Function)
         {
             case 101: _link.Reply(message, L()); break;
             case 103:
             case 105: _link.Reply(message, L(Boolean(_podPresent), Boolean(_locked), Boolean(_open), U1((byte)(_auto ? 1 : 0)), Boolean(_remote), A(_carrierId))); break;
             case 115:
-            case 117: _remote = message.Function == 17; _link.Reply(message, ok); break;
+            case 117: _remote = message.Function == 17; _link.Reply(message, B(0)); break;
             case 225: _link.Reply(message, B(item.Data)); break;
-            case 237: _reports = item[0].Value != 0; _link.Reply(message, ok); break;
+            case 237: _reports = item[0].Value != 0; _link.Reply(message, B(0)); break;
             case 241: _link.Reply(message, L(B((byte)(_remote ? 0 : 2)), L())); if (_remote) RemoteCommand(item[0].Text); break;
             case 327: _auto = item[0].Value == 1; _link.Reply(message, L(U1(0), L())); Events(_auto ? 3u : 4u); break;
-            case 503: if (item[0].Value >= 0x80) _disabledAlarms.Remove(item[1].Value); else _disabledAlarms.Add(item[1].Value); _link.Reply(message, ok); break;
+            case 503: if (item[0].Value >= 0x80) _disabledAlarms.Remove(item[1].Value); else _disabledAlarms.Add(item[1].Value); _link.Reply(message, B(0)); break;
             case 1809: _link.Reply(message, L(A("1"), A("NO"), A(_carrierId), L())); break;
             case 1811: _carrierId = item[1].Text; _link.Reply(message, L(A("1"), A("NO"), L())); break;
         }

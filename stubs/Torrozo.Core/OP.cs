@@ -1,11 +1,9 @@
-// Stand-in for the equipment framework's operation center: named operations that modules subscribe to and the host invokes.
-using System.Collections.Concurrent;
-
+// Stand-in for the equipment framework's operation center: named operations.
 namespace Torrozo.Core.RT.OperationCenter;
 
 public static class OP
 {
-    private static readonly ConcurrentDictionary<string, Func<string, object[], bool>> _operations = new();
+    private static readonly Dictionary<string, Func<string, object[], bool>> _operations = new();
 
     public static void Subscribe(string name, Func<string, object[], bool> handler) => _operations[name] = handler;
 

@@ -1,11 +1,9 @@
-// Stand-in for the equipment framework's system config: named items in a dictionary.
-using System.Collections.Concurrent;
-
+// Stand-in for the equipment framework's system config: named items.
 namespace Torrozo.Core.RT.SCCore;
 
 public static class SC
 {
-    private static readonly ConcurrentDictionary<string, object> _items = new();
+    private static readonly Dictionary<string, object> _items = new();
 
     public static void AddItem(string name, object value) => _items[name] = value;
 

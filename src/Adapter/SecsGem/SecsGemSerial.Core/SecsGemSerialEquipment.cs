@@ -4,7 +4,6 @@ using static SecsGemSerial.Core.SecsItem;
 
 namespace SecsGemSerial.Core;
 
-// The host end of the load port's SECS-I line: heartbeat, reports and the adapter's calls.
 public class SecsGemSerialEquipment
 {
     private readonly string _moduleName;
@@ -59,13 +58,13 @@ public class SecsGemSerialEquipment
         }
     }
 
-    // The reply to a primary, or null with a reason when none came or its ack is not 0 ("NO" for SSACK).
-    private SecsItem Call(int stream, int function, SecsItem body, string ackName, Func<SecsItem, SecsItem> ackOf, out string reason)
+    // The reply, or null and a reason when none came or its ack is not 0 (SSACK: "NO").
+    private SecsItem Call(int stream, int function, SecsItem body, string ackName, out string reason)
     {
         var item = _link.Send(stream, function, body, out reason)?.Item;
         if (item == null || ackName == null)
             return item;
-        var ack = ackOf(item);
+        var ack = item.Format == List ? item[ackName == "SSACK" ? 1 : 0] : item;
         string code = ack.Format == Ascii ? ack.Text : ack.Value.ToString();
         if (code == (ack.Format == Ascii ? "NO" : "0"))
             return item;
@@ -75,35 +74,34 @@ public class SecsGemSerialEquipment
 
     public SmifData QueryAllSvids(out string reason)
     {
-        var r = Call(1, 3, L(), null, null, out reason);
+        var r = Call(1, 3, L(), null, out reason);
         return r == null ? null : new SmifData { PodPresent = r[0].Value != 0, Locked = r[1].Value != 0, Open = r[2].Value != 0, AccessMode = (EnumData.EnumAccessMode)r[3].Value, Remote = r[4].Value != 0, CarrierId = r[5].Text };
     }
 
-    public bool FormattedStatusRequest(out string reason) => Call(1, 5, B(0), null, null, out reason) != null;
+    public bool FormattedStatusRequest(out string reason) => Call(1, 5, B(0), null, out reason) != null;
 
-    public bool EnableReport(bool enableReport, out string reason) => Call(2, 37, L(Boolean(enableReport), L()), "ERACK", r => r, out reason) != null;
+    public bool EnableReport(bool enableReport, out string reason) => Call(2, 37, L(Boolean(enableReport), L()), "ERACK", out reason) != null;
 
-    public bool LocalControl(out string reason) => Call(1, 15, null, "OFLACK", r => r, out reason) != null;
+    public bool LocalControl(out string reason) => Call(1, 15, null, "OFLACK", out reason) != null;
 
-    public bool RemoteControl(out string reason) => Call(1, 17, null, "ONLACK", r => r, out reason) != null;
+    public bool RemoteControl(out string reason) => Call(1, 17, null, "ONLACK", out reason) != null;
 
-    public bool RemoteCommand(EnumData.EnumRemoteCmd remoteCmd, out string reason) => Call(2, 41, L(A(remoteCmd.ToString().ToUpperInvariant()), L()), "HCACK", r => r[0], out reason) != null;
+    public bool RemoteCommand(EnumData.EnumRemoteCmd remoteCmd, out string reason) => Call(2, 41, L(A(remoteCmd.ToString().ToUpperInvariant()), L()), "HCACK", out reason) != null;
 
     public bool Loopback(string abs, out string reason)
     {
-        var echo = Call(2, 25, B(Encoding.ASCII.GetBytes(abs)), null, null, out reason);
-        if (echo != null && echo.Text != abs)
-            reason = "loopback returned " + echo.Text;
-        return echo != null && echo.Text == abs;
+        string echo = Call(2, 25, B(Encoding.ASCII.GetBytes(abs)), null, out reason)?.Text;
+        reason = echo == null || echo == abs ? reason : "loopback returned " + echo;
+        return echo == abs;
     }
 
-    public bool AutoMode(byte lpId, out string reason) => Call(3, 27, L(U1(1), L(U1(lpId))), "CAACK", r => r[0], out reason) != null;
+    public bool AutoMode(byte lpId, out string reason) => Call(3, 27, L(U1(1), L(U1(lpId))), "CAACK", out reason) != null;
 
-    public bool ManualMode(byte lpId, out string reason) => Call(3, 27, L(U1(0), L(U1(lpId))), "CAACK", r => r[0], out reason) != null;
+    public bool ManualMode(byte lpId, out string reason) => Call(3, 27, L(U1(0), L(U1(lpId))), "CAACK", out reason) != null;
 
-    public string TagReadRequest(out string reason) => Call(18, 9, A("1"), "SSACK", r => r[1], out reason)?[2].Text;
+    public string TagReadRequest(out string reason) => Call(18, 9, A("1"), "SSACK", out reason)?[2].Text;
 
-    public bool WriteTag(string data, out string reason) => Call(18, 11, L(A("1"), A(data)), "SSACK", r => r[1], out reason) != null;
+    public bool WriteTag(string data, out string reason) => Call(18, 11, L(A("1"), A(data)), "SSACK", out reason) != null;
 
-    public bool EnabledAlarm(bool enable, string alarm, out string reason) => Call(5, 3, L(B((byte)(enable ? 0x80 : 0)), U4(uint.Parse(alarm))), "ACKC5", r => r, out reason) != null;
+    public bool EnabledAlarm(bool enable, string alarm, out string reason) => Call(5, 3, L(B((byte)(enable ? 0x80 : 0)), U4(uint.Parse(alarm))), "ACKC5", out reason) != null;
 }

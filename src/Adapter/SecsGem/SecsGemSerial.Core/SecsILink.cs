@@ -30,7 +30,7 @@ public class SecsILink
     {
         try
         {
-            _port = new SerialPort(_serialOptions.PortName, _serialOptions.BaudRate, Parity.None, 8, StopBits.One);
+            _port = new SerialPort(_serialOptions.PortName, _serialOptions.BaudRate);
             _port.Open();
         }
         catch (Exception ex)
@@ -48,33 +48,31 @@ public class SecsILink
         return true;
     }
 
-    // Sends a primary with the W-bit and waits T3 for its reply: null with a reason when none came.
+    // A primary, with the W-bit: its reply, or null and a reason.
     public SecsMessage Send(int stream, int function, SecsItem body, out string reason)
     {
-        var message = new SecsMessage { Stream = stream, Function = function, W = true, System = (uint)Interlocked.Increment(ref _system) };
-        var reply = _replies[message.System] = new TaskCompletionSource<SecsMessage>();
-        reason = Put(message, body);
+        uint system = (uint)Interlocked.Increment(ref _system);
+        var reply = _replies[system] = new TaskCompletionSource<SecsMessage>();
+        reason = Put(stream, function, system, body);
         if (reason == "" && !reply.Task.Wait(_options.T3))
-            reason = "T3 timeout: no reply to S" + stream + "F" + function;
-        _replies.TryRemove(message.System, out _);
+            reason = "T3 timeout";
+        _replies.TryRemove(system, out _);
         return reason == "" ? reply.Task.Result : null;
     }
 
-    public string Reply(SecsMessage primary, SecsItem body) => Put(new SecsMessage { Stream = primary.Stream, Function = primary.Function + 1, System = primary.System }, body);
+    public string Reply(SecsMessage primary, SecsItem body) => Put(primary.Stream, primary.Function + 1, primary.System, body);
 
-    private string Put(SecsMessage message, SecsItem body)
+    private string Put(int stream, int function, uint system, SecsItem body)
     {
-        var bytes = new List<byte>();
-        body?.Write(bytes);
-        if (bytes.Count > 244)
-            return "S" + message.Stream + "F" + message.Function + " is over one block (244 bytes)";
         int id = _options.DeviceId;
-        uint system = message.System;
-        var block = new List<byte> { 0, (byte)((_host ? 0 : 0x80) | id >> 8), (byte)id, (byte)((message.W ? 0x80 : 0) | message.Stream), (byte)message.Function, 0x80, 1, (byte)(system >> 24), (byte)(system >> 16), (byte)(system >> 8), (byte)system };
-        block.AddRange(bytes);
+        var block = new List<byte> { 0, (byte)((_host ? 0 : 0x80) | id >> 8), (byte)id, (byte)(function % 2 << 7 | stream), (byte)function, 0x80, 1 };
+        block.AddRange(BitConverter.GetBytes(system).Reverse());
+        body?.Write(block);
+        if (block.Count > 255)
+            return "S" + stream + "F" + function + " is over 244 bytes";
         block[0] = (byte)(block.Count - 1);
         int sum = block.Skip(1).Sum(b => b);
-        block.AddRange(new[] { (byte)(sum >> 8), (byte)sum });
+        block.AddRange([(byte)(sum >> 8), (byte)sum]);
         try
         {
             lock (_port)
@@ -116,7 +114,7 @@ public class SecsILink
             while (b >= 0 && b != EOT && !(_host && b == ENQ));
             if (b == ENQ)
             {
-                // Contention: the equipment is master, so the host takes its block first.
+                // Contention: the equipment is master.
                 Receive();
                 retry--;
             }
@@ -148,7 +146,7 @@ public class SecsILink
             return;
         }
         Write(ACK);
-        var message = new SecsMessage { Stream = block[2] & 0x7F, Function = block[3], W = block[2] >= 0x80, System = (uint)(block[6] << 24 | block[7] << 16 | block[8] << 8 | block[9]), Body = block.Skip(10).Take(length - 10).ToArray() };
+        var message = new SecsMessage { Stream = block[2] & 0x7F, Function = block[3], System = (uint)(block[6] << 24 | block[7] << 16 | block[8] << 8 | block[9]), Body = block.Skip(10).Take(length - 10).ToArray() };
         if (message.Function % 2 == 0 && _replies.TryRemove(message.System, out var reply))
             reply.TrySetResult(message);
         _received.Add(message);
@@ -167,5 +165,5 @@ public class SecsILink
         }
     }
 
-    private void Write(byte b) => _port.Write(new[] { b }, 0, 1);
+    private void Write(byte b) => _port.Write([b], 0, 1);
 }

@@ -5,10 +5,10 @@ namespace SecsGemSerial.Core;
 // A SECS-II item (SEMI E5): a list, or data of one format.
 public class SecsItem
 {
-    public const int List = 0, Binary = 8, Bool = 9, Ascii = 16, Unsigned1 = 41, Unsigned4 = 44;
+    public const int List = 0, Ascii = 16;
 
     public int Format;
-    public byte[] Data = new byte[0];
+    public byte[] Data = [];
     public List<SecsItem> Items = new();
 
     public SecsItem this[int index] => Items[index];
@@ -16,11 +16,11 @@ public class SecsItem
     public uint Value => Data.Aggregate(0u, (value, b) => value << 8 | b);
 
     public static SecsItem L(params SecsItem[] items) => new() { Items = items.ToList() };
-    public static SecsItem B(params byte[] data) => new() { Format = Binary, Data = data };
-    public static SecsItem Boolean(bool value) => new() { Format = Bool, Data = new[] { (byte)(value ? 1 : 0) } };
+    public static SecsItem B(params byte[] data) => new() { Format = 8, Data = data };
+    public static SecsItem Boolean(bool value) => new() { Format = 9, Data = [(byte)(value ? 1 : 0)] };
     public static SecsItem A(string text) => new() { Format = Ascii, Data = Encoding.ASCII.GetBytes(text) };
-    public static SecsItem U1(byte value) => new() { Format = Unsigned1, Data = new[] { value } };
-    public static SecsItem U4(uint value) => new() { Format = Unsigned4, Data = BitConverter.GetBytes(value).Reverse().ToArray() };
+    public static SecsItem U1(byte value) => new() { Format = 41, Data = [value] };
+    public static SecsItem U4(uint value) => new() { Format = 44, Data = BitConverter.GetBytes(value).Reverse().ToArray() };
 
     public void Write(List<byte> output)
     {
@@ -48,7 +48,6 @@ public class SecsItem
 public class SecsMessage
 {
     public int Stream, Function;
-    public bool W;
     public uint System;
     public byte[] Body;
 

@@ -18,14 +18,12 @@ public class EnumData
     public enum EnumRemoteCmd { Home, Load, Unload, Lock, Unlock, Open, Close }
 }
 
-// SECS-I fixes 8 data bits, no parity, 1 stop bit.
 public class SerialOptions
 {
     public string PortName { get; set; }
     public int BaudRate { get; set; } = 9600;
 }
 
-// Times in milliseconds.
 public class SecsGemSerialOptions
 {
     public int DeviceId { get; set; }

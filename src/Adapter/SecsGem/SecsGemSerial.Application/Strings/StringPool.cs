@@ -1,9 +1,8 @@
-namespace SecsGemSerial.Application.Strings
-{
-    public static class StringPool
-    {
-        public static string GetString0() { return "SMIF"; }
+namespace SecsGemSerial.Application.Strings;
 
-        public static string GetString2() { return " Please check the serial port."; }
-    }
+public static class StringPool
+{
+    public static string GetString0() => "SMIF";
+
+    public static string GetString2() => " Please check the serial port.";
 }
