@@ -29,10 +29,16 @@ public class SecsGemSerialEquipment
     {
         if (!_link.Open(out error))
             return false;
-        TimerCallback beat = state => IsConnected = _link.Send(1, 1, null, out _) != null;
-        beat(null);
-        _heartbeat = new Timer(beat, null, _secsOptions.HeartbeatInterval, _secsOptions.HeartbeatInterval);
+        _heartbeat = new Timer(Heartbeat);
+        Heartbeat(null);
         return true;
+    }
+
+    // Re-armed after each beat, so a slow one never overlaps the next.
+    private void Heartbeat(object state)
+    {
+        IsConnected = _link.Send(1, 1, null, out _) != null;
+        _heartbeat.Change(_secsOptions.HeartbeatInterval, Timeout.Infinite);
     }
 
     private void HandleMessage(SecsMessage message)
