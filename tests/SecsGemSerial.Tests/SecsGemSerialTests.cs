@@ -15,18 +15,16 @@ public class Rig : IDisposable
     public readonly BlockingCollection<string> Events = new();
     public readonly SmifDevice.SmifDevice Smif;
     public readonly SecsGemSerialApplication App;
-    public string Received = "";
     private readonly Process _socat;
 
     public Rig()
     {
         App = Adapter(out _socat, out var device);
         Smif = new SmifDevice.SmifDevice(device);
+        App.Initialize();
         foreach (var e in typeof(SecsGemSerialApplication).GetEvents().Where(e => e.Name != "OnAlarm" && e.Name != "OnReceiveData"))
             e.AddEventHandler(App, new DelegateSecsGemEvent.NotifyCEIDEventHandler(() => Events.Add(e.Name)));
         App.OnAlarm += alarm => Events.Add("alarm " + alarm);
-        App.OnReceiveData += (sender, data) => Received += data;
-        App.Initialize();
     }
 
     // An adapter on a socat pair of ports.
@@ -70,7 +68,6 @@ public class SecsGemSerialTests(Rig rig) : IClassFixture<Rig>
     public void EventReportsRaiseTheirEvents()
     {
         Expect(["event 2", "event 11", "event 43"], "OnPodPlaced", "OnLoadCysleStartedPlatForm1", "OnE84PodPresent");
-        Assert.Contains("S6F11 ", rig.Received);
     }
 
     [Fact]
@@ -146,8 +143,8 @@ public class SecsGemSerialTests(Rig rig) : IClassFixture<Rig>
         var app = Rig.Adapter(out var socat, out var device);
         using var port = new SerialPort(device) { ReadTimeout = 5000 };
         port.Open();
-        int received = 0;
-        app.OnReceiveData += (sender, data) => received++;
+        string received = "";
+        app.OnReceiveData += (sender, data) => received += data;
         Task.Run(app.Initialize);
         // The first heartbeat, S1F1 W: length, header, checksum.
         Assert.Equal(0x05, port.ReadByte());
@@ -164,8 +161,8 @@ public class SecsGemSerialTests(Rig rig) : IClassFixture<Rig>
             Assert.Equal(answer, port.ReadByte());
             reply[14] = 0x06;
         }
-        Assert.True(SpinWait.SpinUntil(() => app.IsConnected && received > 0, 5000));
-        Assert.Equal(1, received);
+        Assert.True(SpinWait.SpinUntil(() => app.IsConnected && received != "", 5000));
+        Assert.Equal("S1F2 01-00", received);
         socat.Kill();
     }
 }

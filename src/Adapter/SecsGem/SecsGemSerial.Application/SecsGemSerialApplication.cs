@@ -154,6 +154,9 @@ namespace SecsGemSerial.Application
 
         private void CreateDictionaries()
         {
+            _dictOnEvents.Clear();
+            _dictE84OnEvents1.Clear();
+            _dictE84OnEvents2.Clear();
             _dictOnEvents.Add(1, OnPodRemoved);
             _dictOnEvents.Add(2, OnPodPlaced);
             _dictOnEvents.Add(3, OnEnterAutoMode);
@@ -256,6 +259,7 @@ namespace SecsGemSerial.Application
 
         public void NotifyEvent(int ceid)
         {
+            CreateDictionaries();
             if (ceid < 40)
             {
                 if(_dictOnEvents.ContainsKey(ceid))
