@@ -147,7 +147,7 @@ namespace SecsGemSerial.Application
                 return;
             }
 
-            _serialEquipment.SerialEquipment = (Core.ISerialEquipment)this;
+            _serialEquipment.SerialEquipment = this;
             CreateDictionaries();
             RegistryOPs();
         }
