@@ -148,7 +148,6 @@ namespace SecsGemSerial.Application
             }
 
             _serialEquipment.SerialEquipment = this;
-            CreateDictionaries();
             RegistryOPs();
         }
 
